@@ -39,7 +39,7 @@ namespace sydenor.printhub.notify
         /// <returns>成功返回1</returns>
         public bool InitClientSetting(string strAdminName, string strPwd, string strMac)
         {
-            string strGetUrl = "http://203.0.113.10/printcloud/printservice/clientsetup" +
+            string strGetUrl = ClientCommon.ReadIniData("ClientSetupUrl", "http://203.0.113.10/printcloud/printservice/clientsetup", ClientCommon.sConfigFile, "Config") +
                                "?adminName=" + strAdminName +
                                "&adminPwd=" + strPwd +
                                "&clientMac=" + strMac;
@@ -628,7 +628,7 @@ namespace sydenor.printhub.notify
                         }
 
                         var colorType = "黑白";
-                        if (item["duplex"] != "Grayscale")
+                        if (item["color"] != "Grayscale")
                         {
                             colorType = "彩色";
                         }
