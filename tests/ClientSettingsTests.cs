@@ -1,6 +1,4 @@
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using sydenor.printhub.notify;
 using Xunit;
 
@@ -27,11 +25,7 @@ namespace sydenor.printhub.notify.Tests
         [Fact]
         public void ConnectServerFailsWhenNothingListens()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            ClientCommon.host = "127.0.0.1:" + port;
+            ClientCommon.host = "127.0.0.1:" + JobTests.FreePort();
             ClientCommon.mode = "1";
 
             Assert.False(Login.Instance.connectServer());
