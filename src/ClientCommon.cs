@@ -23,7 +23,7 @@ namespace sydenor.printhub.notify
         /// <summary>
         /// 登录方式: "0" 用户名密码, "1" MAC, "2" IP, "3" 域用户
         /// </summary>
-        public static string mode = "0";
+        public static string mode;
 
         public static string userName;
 
