@@ -11,10 +11,7 @@ namespace sydenor.printhub.notify
         /// <returns></returns>
         public static string getDocDir(string root)
         {
-            if (!Directory.Exists(root))
-            {
-                Directory.CreateDirectory(root);
-            }
+            Directory.CreateDirectory(root);
             return root;
         }
     }
