@@ -40,9 +40,9 @@ namespace sydenor.printhub.notify
         public bool InitClientSetting(string strAdminName, string strPwd, string strMac)
         {
             string strGetUrl = ClientCommon.ReadIniData("ClientSetupUrl", "http://203.0.113.10/printcloud/printservice/clientsetup", ClientCommon.sConfigFile, "Config") +
-                               "?adminName=" + strAdminName +
-                               "&adminPwd=" + strPwd +
-                               "&clientMac=" + strMac;
+                               "?adminName=" + Uri.EscapeDataString(strAdminName) +
+                               "&adminPwd=" + Uri.EscapeDataString(strPwd) +
+                               "&clientMac=" + Uri.EscapeDataString(strMac);
 
             try
             {
@@ -207,6 +207,7 @@ namespace sydenor.printhub.notify
                     Stream myStream = myHttpWebResponse.GetResponseStream();
                     CopyTo(myStream, ms);
                 }
+                ms.Position = 0;
 
                 bitMap = new Bitmap(ms);
                 return true;
@@ -462,9 +463,9 @@ namespace sydenor.printhub.notify
             }
 
             string strGetUrl = strHost + ClientCommon.ReadIniData("PortAuthByDomainUser", @"/printhub/printservice/authByDomainUser", ClientCommon.sConfigFile, "Config") +
-                               "?domain=" + strDomain +
-                               "&domainUser=" + strDomainUser +
-                               "&mac=" + strMac +
+                               "?domain=" + Uri.EscapeDataString(strDomain) +
+                               "&domainUser=" + Uri.EscapeDataString(strDomainUser) +
+                               "&mac=" + Uri.EscapeDataString(strMac) +
                                "&isfrommessage=" + isFromMessage.ToString() +
                                "&listenPort=" + listenPort;
             string token;
@@ -601,54 +602,62 @@ namespace sydenor.printhub.notify
                 return null;
             }
 
-            var url = buildHost(strHost) + ClientCommon.ReadIniData("GetJobList", @"/printhub/printservice/getJobList",
-                    ClientCommon.sConfigFile, "Config") + "?token=" + token;
-            var response = HttpHelper.CreateGetHttpResponse(url);
-            JObject jo = JObject.Parse(response);
-            string code = jo["code"].ToString();
-            switch (code)
+            try
             {
-                case "01":
-                    var jobList = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(jo["joblist"].ToString());
-                    List<JobInfoModel> listModel = new List<JobInfoModel>();
-                    foreach (Dictionary<string, string> item in jobList)
-                    {
-                        long ticks;
-                        long.TryParse(item["submittime"], out ticks);
-                        DateTime orign = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                        DateTime targetDt = orign.AddMilliseconds(ticks).ToLocalTime();
-
-                        int pageCount;
-                        int.TryParse(item["pagecount"], out pageCount);
-
-                        var simpleDuplexType = "单面";
-                        if (item["duplex"] != "OneSided")
+                var url = buildHost(strHost) + ClientCommon.ReadIniData("GetJobList", @"/printhub/printservice/getJobList",
+                        ClientCommon.sConfigFile, "Config") + "?token=" + token;
+                var response = HttpHelper.CreateGetHttpResponse(url);
+                JObject jo = JObject.Parse(response);
+                string code = jo["code"].ToString();
+                switch (code)
+                {
+                    case "01":
+                        var jobList = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(jo["joblist"].ToString());
+                        List<JobInfoModel> listModel = new List<JobInfoModel>();
+                        foreach (Dictionary<string, string> item in jobList)
                         {
-                            simpleDuplexType = "双面";
+                            long ticks;
+                            long.TryParse(item["submittime"], out ticks);
+                            DateTime orign = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                            DateTime targetDt = orign.AddMilliseconds(ticks).ToLocalTime();
+
+                            int pageCount;
+                            int.TryParse(item["pagecount"], out pageCount);
+
+                            var simpleDuplexType = "单面";
+                            if (item["duplex"] != "OneSided")
+                            {
+                                simpleDuplexType = "双面";
+                            }
+
+                            var colorType = "黑白";
+                            if (item["color"] != "Grayscale")
+                            {
+                                colorType = "彩色";
+                            }
+
+                            JobInfoModel model = new JobInfoModel()
+                            {
+                                Id = item["id"],
+                                Name = item["name"],
+                                CreateTime = targetDt,
+                                ColorType = colorType,
+                                SimpleDuplexType = simpleDuplexType,
+                                PageCount = pageCount,
+                                PageSize = item["pagesize"],
+                            };
+                            listModel.Add(model);
                         }
-
-                        var colorType = "黑白";
-                        if (item["color"] != "Grayscale")
-                        {
-                            colorType = "彩色";
-                        }
-
-                        JobInfoModel model = new JobInfoModel()
-                        {
-                            Id = item["id"],
-                            Name = item["name"],
-                            CreateTime = targetDt,
-                            ColorType = colorType,
-                            SimpleDuplexType = simpleDuplexType,
-                            PageCount = pageCount,
-                            PageSize = item["pagesize"],
-                        };
-                        listModel.Add(model);
-                    }
-                    return listModel;
-                case "91":
-                    m_strError = jo["err"].ToString();
-                    return null;
+                        return listModel;
+                    case "91":
+                        m_strError = jo["err"].ToString();
+                        return null;
+                }
+            }
+            catch (Exception e)
+            {
+                LogHelper.WriteLog(e.Message);
+                m_strError = "连接服务器失败：" + e.Message;
             }
             return null;
         }

@@ -216,7 +216,7 @@ namespace sydenor.printhub.notify
         protected override System.Threading.Tasks.Task<HttpResponseMessage> SendAsync(HttpRequestMessage request,
             System.Threading.CancellationToken cancellationToken)
         {
-            request.Headers.Add("UserAgent", HttpHelper.getUserAgent());
+            request.Headers.TryAddWithoutValidation("User-Agent", HttpHelper.getUserAgent());
             return base.SendAsync(request, cancellationToken);
         }
     }

@@ -144,7 +144,7 @@ namespace sydenor.printhub.notify
             if (string.IsNullOrEmpty(host))
             {
                 errMsg = "The server can't be connected!";
-                return null;
+                return errMsg;
             }
             if (
                 !connectService.PostFile(file, strToken, strProperties, host, ClientCommon.defaultPrinter))

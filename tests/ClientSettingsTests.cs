@@ -23,13 +23,14 @@ namespace sydenor.printhub.notify.Tests
         }
 
         [Fact]
-        public void ConnectServerFailsWhenNothingListens()
+        public void ConnectServerAndPostFileFailWhenNothingListens()
         {
             ClientCommon.host = "127.0.0.1:" + JobTests.FreePort();
             ClientCommon.mode = "1";
 
             Assert.False(Login.Instance.connectServer());
             Assert.Equal("The server can't be connected!", Login.Instance.errMsg);
+            Assert.Equal("The server can't be connected!", Login.Instance.PostFile("job.ps", "{}"));
         }
     }
 }

@@ -24,7 +24,7 @@ namespace sydenor.printhub.notify.Tests
             string accounts = Path.Combine(dir, "accounts.txt");
             File.WriteAllLines(accounts, new[]
             {
-                "user alice alice123", "admin admin admin123", "mac 00-1A-2B-3C-4D-5E bob", "ip 127.0.0.1 carol",
+                "user alice alice123", "admin admin admin123", "admin root p&ss+1#", "mac 00-1A-2B-3C-4D-5E bob", "ip 127.0.0.1 carol",
                 "domain " + Environment.UserDomainName + "\\" + Environment.UserName + " dave",
             });
             int port = FreePort();
@@ -73,6 +73,7 @@ namespace sydenor.printhub.notify.Tests
 
             Assert.False(service.InitClientSetting("admin", "wrong", "00-1A-2B-3C-4D-5E"));
             Assert.Equal("用户名或密码错误", service.GetErrorInfo());
+            Assert.True(service.InitClientSetting("root", "p&ss+1#", "00-1A-2B-3C-4D-5E"));
         }
 
         [Theory]
@@ -171,6 +172,9 @@ namespace sydenor.printhub.notify.Tests
             Login.Instance.exit();
             Login.Instance.deleteJobs(jobs[0].Id + "," + jobs[2].Id);
             Assert.Equal("b.ps", Assert.Single(Login.Instance.getJobs()).Name);
+
+            File.AppendAllText(ClientCommon.sConfigFile, "GetJobList=/missing\n");
+            Assert.Null(Login.Instance.getJobs());
         }
 
         [Fact]
