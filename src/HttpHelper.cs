@@ -61,7 +61,6 @@ namespace sydenor.printhub.notify
                     stream.Write(endBoundary, 0, endBoundary.Length);
                 }
 
-                webResponse = null;
                 webResponse = (HttpWebResponse)myHttpWebRequest.GetResponse();
                 using (var sr = new StreamReader(webResponse.GetResponseStream()))
                 {
@@ -176,7 +175,6 @@ namespace sydenor.printhub.notify
 
                 stream.Write(endBoundary, 0, endBoundary.Length);
             }
-            webResponse = null;
             webResponse = (HttpWebResponse)myHttpWebRequest.GetResponse();
             using (var sr = new StreamReader(webResponse.GetResponseStream()))
             {
